@@ -89,6 +89,8 @@ namespace SyncAD
             _cm.MQ_DIRECTORY_ROUTING_KEY = newCM.MQ_DIRECTORY_ROUTING_KEY;
             _cm.MQ_LOGPULLER_ROUTING_KEY = newCM.MQ_LOGPULLER_ROUTING_KEY;
             _cm.MQ_SYNCPROXY_ROUTING_KEY = newCM.MQ_SYNCPROXY_ROUTING_KEY;
+            _cm.ENTRAID_AUTHORITY_HOST = newCM.ENTRAID_AUTHORITY_HOST;
+            _cm.ENTRAID_GRAPH_URL = newCM.ENTRAID_GRAPH_URL;
             // LICENSE and CONNECTIONS are copied like the other settings, but LICENSED is not
             // copied and is only changed by ValidateLicense.
             _cm.LICENSE = newCM.LICENSE;

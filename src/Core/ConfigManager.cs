@@ -54,9 +54,12 @@ namespace SyncAD.Core
         public string MQ_LOGPULLER_ROUTING_KEY = "ZenrorioHUB_LogPuller";
         public string MQ_DIRECTORY_ROUTING_KEY = "ZenrorioHUB_Directory";
 
+        public string ENTRAID_AUTHORITY_HOST = "https://login.microsoftonline.com/";
+        public string ENTRAID_GRAPH_URL = "https://graph.microsoft.com/v1.0";
+
         public string LICENSE;
 
-        public object CONNECTIONS;
+        public dynamic CONNECTIONS;
 
         /// <summary>
         /// Reads syncad.config before building the logger, because the Logger constructor needs
@@ -210,6 +213,12 @@ namespace SyncAD.Core
                         break;
                     case "MQ_DIRECTORY_ROUTING_KEY":
                         MQ_DIRECTORY_ROUTING_KEY = value;
+                        break;
+                    case "ENTRAID_AUTHORITY_HOST":
+                        ENTRAID_AUTHORITY_HOST = value;
+                        break;
+                    case "ENTRAID_GRAPH_URL":
+                        ENTRAID_GRAPH_URL = value;
                         break;
                     case "LICENSE":
                         LICENSE = value;

@@ -23,7 +23,8 @@ namespace SyncAD.Core
             try
             {
                 // 1. Create a ClientSecretCredential object
-                var clientSecretCredential = new ClientSecretCredential(tenantId, clientId, clientSecret);
+                var options = new ClientSecretCredentialOptions { AuthorityHost = new Uri(_cm.ENTRAID_AUTHORITY_HOST), DisableInstanceDiscovery = true };
+                var clientSecretCredential = new ClientSecretCredential(tenantId, clientId, clientSecret, options);
 
                 // 2. Obtain a token to test credentials
                 // This step is just to validate the credentials before initializing the client.
@@ -34,7 +35,7 @@ namespace SyncAD.Core
                 var token = clientSecretCredential.GetToken(tokenRequestContext);
 
                 // 3. Create and return a GraphServiceClient object with the credential
-                var graphClient = new GraphServiceClient(clientSecretCredential); 
+                var graphClient = new GraphServiceClient(clientSecretCredential, null, _cm.ENTRAID_GRAPH_URL);
 
                 return graphClient;
             }
