@@ -92,7 +92,7 @@ namespace SyncAD.Core
             try
             {
                 string line;
-                StreamReader sr = new StreamReader(file);
+                using StreamReader sr = new StreamReader(file);
                 line = sr.ReadLine();
                 while (line != null)
                 {

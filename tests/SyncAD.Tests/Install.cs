@@ -30,11 +30,7 @@ namespace SyncAD.Tests
         protected Install()
         {
             foreach (var name in new[] { "syncad.config", "adconnection.config" })
-            {
-                if (!File.Exists(Path.Combine(Folder, name + ".shipped")))
-                    File.Copy(Path.Combine(Folder, name), Path.Combine(Folder, name + ".shipped"));
                 File.Copy(Path.Combine(Folder, name + ".shipped"), Path.Combine(Folder, name), true);
-            }
             File.Copy(Path.Combine(Folder, "refused.key"), Path.Combine(Folder, "ADSYNC.key"), true);
             if (Directory.Exists(Logs)) Directory.Delete(Logs, true);
             Directory.CreateDirectory(Logs);
