@@ -38,20 +38,18 @@ namespace SyncAD.Tests
 
             broker = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
             channel = broker.CreateModel();
-            foreach (var queue in Queues) Purge(queue);
+            // Declared as RabbitManager declares them, so a new broker has them before the purge.
+            foreach (var queue in Queues)
+            {
+                channel.QueueDeclare(queue, true, false, false, null);
+                channel.QueuePurge(queue);
+            }
         }
 
         public static readonly string[] Queues =
         {
             "ZenrorioHUB_SyncEntraIdQueue", "ZenrorioHUB_SyncProxyQueue", "ZenrorioHUB_LogPullerQueue", "ZenrorioHUB_DirectoryQueue"
         };
-
-        private void Purge(string queue)
-        {
-            try { channel.QueuePurge(queue); }
-            catch (RabbitMQ.Client.Exceptions.OperationInterruptedException) { }
-            if (channel.IsClosed) throw new InvalidOperationException("channel closed");
-        }
 
         /// <summary>Sets these "KEY = value" lines in syncad.config, through the program's own merge.</summary>
         protected static void Settings(params string[] lines)
@@ -73,8 +71,8 @@ namespace SyncAD.Tests
             (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
         /// <summary>Runs a private handler as its timer or InstallUtil would.</summary>
-        protected static void Raise(object owner, string handler, object args = null) =>
-            owner.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, new[] { null, args });
+        protected static void Raise(object owner, string handler) =>
+            owner.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, new object[] { null, null });
 
         protected static string Log() =>
             string.Concat(Directory.GetFiles(Logs, "log-*.log").Select(f => File.ReadAllText(f)));

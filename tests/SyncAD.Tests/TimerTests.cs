@@ -95,7 +95,7 @@ namespace SyncAD.Tests
             var logger = new Logger(Logs + "/", "30", "1.0.1", level);
             foreach (var type in new[] { "ERROR", "INFO", "DEBUG" }) logger.Log(type, "line");
 
-            var lines = File.Exists(Path.Combine(Logs, "log-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log")) ? Log().Split('\n').Where(l => l != "") : Enumerable.Empty<string>();
+            var lines = Log().Split('\n').Where(l => l != "");
             Assert.Equal(kept.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
                 lines.Select(l => l.Contains("\"LOGGER_LEVEL\" in the .config is not valid") ? "LEVEL" : l.Split('[', ']')[1]));
         }
