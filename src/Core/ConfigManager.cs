@@ -255,7 +255,7 @@ namespace SyncAD.Core
                 };
                 connectionsInfo.Add((string)connection.NAME, clientConnection);
             }
-            // Stored as object, so readers in this class cast it back through dynamic.
+            // Held as dynamic, so its readers index the dictionary directly.
             CONNECTIONS = connectionsInfo;
         }
 
