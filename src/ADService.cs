@@ -42,7 +42,14 @@ namespace SyncAD
             _cm.logger.Log("DEBUG", "TimerDatabaseElapsed:start", 0);
 
             _timerMain.Stop();
-            _sAd.GetElementsToSync();
+            try
+            {
+                _sAd.GetElementsToSync();
+            }
+            catch (Exception ex)
+            {
+                _cm.logger.Log("ERROR", "When main timer elapsed: " + ex.Message + " | " + ex.StackTrace, 0);
+            }
           
             // The interval is measured from now, after the sync has finished, so time spent
             // syncing does not push the schedule later.
@@ -60,7 +67,17 @@ namespace SyncAD
             _cm.logger.Log("DEBUG", "TimerManagerElapsed:start", 0);
 
             _timerConfigManager.Stop();
-            ConfigManager newCM = new ConfigManager();
+            ConfigManager newCM;
+            try
+            {
+                newCM = new ConfigManager();
+            }
+            catch (Exception ex)
+            {
+                _cm.logger.Log("ERROR", "When config timer elapsed: " + ex.Message + " | " + ex.StackTrace, 0);
+                _timerConfigManager.Start();
+                return;
+            }
 
             // A setting added to ConfigManager must also be copied here, or it keeps its startup
             // value until the service restarts.
@@ -135,7 +152,7 @@ namespace SyncAD
         /// <summary>
         /// Components are built in dependency order: configuration and logger first, then
         /// licensing, then the queue, directory and log puller clients that SyncAD needs. Any
-        /// exception skips every later step, including timer creation, and is only logged.
+        /// exception skips every later step, including timer creation, is logged and fails the start.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -194,8 +211,9 @@ namespace SyncAD
             }
             catch (Exception ex)
             {
-                // If the ConfigManager constructor threw, _cm is null and this line throws too.
-                _cm.logger.Log("ERROR", "OnStart Service: " + ex.Message + " | " + ex.StackTrace, 0);
+                // If the ConfigManager constructor threw, _cm is null and nothing is logged.
+                _cm?.logger.Log("ERROR", "OnStart Service: " + ex.Message + " | " + ex.StackTrace, 0);
+                throw;
             }
 
         }
@@ -215,6 +233,7 @@ namespace SyncAD
             else
             {
                 _cm.logger.Log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is empty in .config file setup", 0);
+                newDate = newDate.AddHours(1);
             }
 
             TimeSpan difference = newDate.Subtract(localDate);
@@ -230,14 +249,14 @@ namespace SyncAD
         /// </summary>
         protected override void OnStop()
         {
-            // If OnStart failed early, these fields may be null and OnStop will throw.
-            _rbMQ.CloseRabbitConnection();
-            _timerMain.Stop();
-            _timerLogs.Stop();
-            _timerConfigManager.Stop();
-            _timerLicensing.Stop();
-            _cm.logger.Log("DEBUG", "Timer stopped", 0);
-            _cm.logger.Log("INFO", "Service Stopped", 0);
+            // If OnStart failed early, these fields may be null and are skipped.
+            _rbMQ?.CloseRabbitConnection();
+            _timerMain?.Stop();
+            _timerLogs?.Stop();
+            _timerConfigManager?.Stop();
+            _timerLicensing?.Stop();
+            _cm?.logger.Log("DEBUG", "Timer stopped", 0);
+            _cm?.logger.Log("INFO", "Service Stopped", 0);
         }
     }
 }

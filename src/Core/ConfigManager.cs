@@ -306,12 +306,12 @@ namespace SyncAD.Core
             string[] oldFileLines = File.ReadAllLines(oldConfigFilePath);
             Dictionary<string, string> oldFileDictionary = new Dictionary<string, string>();
 
-            // Old lines are not trimmed before the blank and '#' checks, so an indented comment is
-            // parsed as a key=value pair. A line with no '=' throws IndexOutOfRangeException at
-            // tmpData[1]. A key that appears twice makes Add throw ArgumentException.
+            // Old lines are trimmed before the blank and '#' checks, so indented comments and
+            // blank lines are skipped. Any other line with no '=' throws IndexOutOfRangeException
+            // at tmpData[1]. A key that appears twice makes Add throw ArgumentException.
             foreach (string line in oldFileLines)
             {
-                if (!line.Equals("") && !line.StartsWith("#"))
+                if (!line.Trim().Equals("") && !line.Trim().StartsWith("#"))
                 {
                     string[] tmpData = line.Split(new char[] { '=' }, 2);
                     string key = tmpData[0];

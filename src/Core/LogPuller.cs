@@ -97,7 +97,8 @@ namespace SyncAD.Core
             catch (Exception e)
             {
                 cm.logger.Log("ERROR", "Exception-ZipPreparationDB: " + e.Message + " | " + e.StackTrace + " [ " + e.GetType().ToString() + "]", 0);
-                return null;
+                // An empty archive still gets its reply, with empty content.
+                return new byte[0];
             }
         }
     }

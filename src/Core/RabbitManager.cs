@@ -93,7 +93,7 @@ namespace SyncAD.Core
             catch (Exception e)
             {
                 cm.logger.Log("ERROR", "RabbitMQ connection config : " + e, 0);
-                throw new Exception();
+                throw;
             }
         }
 

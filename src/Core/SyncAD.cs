@@ -132,7 +132,14 @@ namespace SyncAD.Core
                                 SyncAccumulator.AccumulationTimer = new Timer(5000);
                                 SyncAccumulator.AccumulationTimer.Elapsed += (s, e) =>
                                 {
-                                    this.BuildFinalObject();
+                                    try
+                                    {
+                                        this.BuildFinalObject();
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        _cm.logger.Log("ERROR", "BuildFinalObject-Exception: " + ex, 0);
+                                    }
                                 };
                                 SyncAccumulator.AccumulationTimer.AutoReset = false;
                                 SyncAccumulator.AccumulationTimer.Start();
@@ -344,7 +351,8 @@ namespace SyncAD.Core
         private void SendLastReadToRabbit(List<SecurityConfiguration> securityConfigElements)
         {
             // Tomamos la hora actual truncada a la hora en punto.
-            DateTime readAtFormat = DateTime.Now.AddMinutes(-DateTime.Now.Minute).AddSeconds(-DateTime.Now.Second).AddMilliseconds(-DateTime.Now.Millisecond);
+            DateTime now = DateTime.Now;
+            DateTime readAtFormat = now.AddMinutes(-now.Minute).AddSeconds(-now.Second).AddMilliseconds(-now.Millisecond);
 
             // Obtenemos la hora formateada en un string siguiendo el formato pedido.
             string newDateFormat = readAtFormat.ToString(_cm.DEFAULT_TIMESTAMP_FORMAT);

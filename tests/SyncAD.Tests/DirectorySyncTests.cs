@@ -101,6 +101,9 @@ namespace SyncAD.Tests
             Assert.Contains("Please fill tag value: EA User login", log);
             Assert.Contains("de 1 elementos", log);
 
+            Publish(Element(4, null, "Ignore EA user"));
+            Assert.Contains("[ERROR]: BuildFinalObject-Exception: System.NullReferenceException", WaitForLog("BuildFinalObject-Exception"));
+
             Settings("EXECUTE_ONLY_AFTER = " + DateTime.Now.AddHours(2).ToString("HH") + ":00");
             Raise(service, "TimerManagerElapsed");
             Publish(Group(3, "Sales", "Contoso", "EA-Sales"));

@@ -34,7 +34,7 @@ namespace SyncAD.Tests
             File.WriteAllLines(Path.Combine(App, "syncad.config"), shipped
                 .Where(l => !l.StartsWith("ENTRAID_GRAPH_URL"))
                 .Select(l => l.StartsWith("LOGGER_LEVEL") ? "  LOGGER_LEVEL=DEBUG" : l.StartsWith("LICENSE") ? "LICENSE = abc" : l)
-                .Concat(new[] { "DROPPED_KEY = 1" }));
+                .Concat(new[] { "DROPPED_KEY = 1", "  # an indented note", "   " }));
             File.WriteAllText(Path.Combine(App, "adconnection.config"), "{\"Connections\":[]}");
             File.WriteAllText(Path.Combine(App, "ADSYNC.key"), "saved key");
 

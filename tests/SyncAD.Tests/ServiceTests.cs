@@ -29,6 +29,9 @@ namespace SyncAD.Tests
             service.Stop();
             Assert.Contains("[INFO]: Service Stopped", Log());
             Assert.Equal(0u, channel.QueueDeclarePassive("ZenrorioHUB_SyncEntraIdQueue").ConsumerCount);
+
+            File.Delete(Path.Combine(Folder, "adconnection.config"));
+            Assert.IsType<FileNotFoundException>(Assert.ThrowsAny<Exception>(() => Start()));
         }
     
         [Fact]
@@ -42,7 +45,7 @@ namespace SyncAD.Tests
             File.Delete(Path.Combine(Folder, "ADSYNC.key"));
             Assert.ThrowsAny<Exception>(() => new Licensing.Licensing(cm).ValidateLicense());
             ClearLog();
-            Start();
+            Assert.ThrowsAny<Exception>(() => Start());
             Assert.Contains("[ERROR]: OnStart Service: ", Log());
             Assert.DoesNotContain("RabbitManager Singleton created", Log());
             Assert.Equal(0u, channel.QueueDeclarePassive("ZenrorioHUB_SyncEntraIdQueue").ConsumerCount);
@@ -86,6 +89,11 @@ namespace SyncAD.Tests
             Publish("{\"MessageType\":2,\"ObjectID\":7,\"ProductName\":\"../SyncAD\"}");
             WaitForLog("invalid product name for the zip file: ../SyncAD");
             Assert.Empty(Receive("ZenrorioHUB_LogPullerQueue", 1, 1));
+
+            Directory.Delete(Logs, true);
+            Publish("{\"MessageType\":2,\"ObjectID\":8,\"ProductName\":\"SyncAD\"}");
+            answer = JsonConvert.DeserializeObject<LogPullerModel>(Assert.Single(Receive("ZenrorioHUB_LogPullerQueue")));
+            Assert.Equal((8, ""), (answer.ElementObjID, answer.BinContent));
         }
 
         [Fact]
