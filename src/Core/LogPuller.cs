@@ -97,7 +97,7 @@ namespace SyncAD.Core
             catch (Exception e)
             {
                 cm.logger.Log("ERROR", "Exception-ZipPreparationDB: " + e.Message + " | " + e.StackTrace + " [ " + e.GetType().ToString() + "]", 0);
-                // An empty archive still gets its reply, with empty content.
+                // No archive is made, but the request still gets its reply, with empty content.
                 return new byte[0];
             }
         }
