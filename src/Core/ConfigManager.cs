@@ -107,7 +107,6 @@ namespace SyncAD.Core
                     // Read next line
                     line = sr.ReadLine();
                 }
-                sr.Close();
             }
             catch (Exception e)
             {
@@ -367,42 +366,42 @@ namespace SyncAD.Core
         /// <returns></returns>
         public Dictionary<string, string> GetConnectionData(string idName)
         {
-            void MeessageValidate(string missingField)
+            void MessageValidate(string missingField)
             {
                 logger.Log("ERROR", "Please fill: '" + missingField + "' in adconnection.config for '" + idName + "' to sync.", 0);
             }
 
             // An idName that is not among the loaded connections throws KeyNotFoundException here
             // rather than returning null.
-            string TENANT_ID = ((dynamic)CONNECTIONS)[idName]["tenantId"];
-            string CLIENT_ID = ((dynamic)CONNECTIONS)[idName]["clientId"];
-            string CLIENT_SECRETT = ((dynamic)CONNECTIONS)[idName]["clientSecret"];
+            string TENANT_ID = CONNECTIONS[idName]["tenantId"];
+            string CLIENT_ID = CONNECTIONS[idName]["clientId"];
+            string CLIENT_SECRET = CONNECTIONS[idName]["clientSecret"];
 
             // The returned keys differ from the stored ones: TENANT_ID, CLIENT_ID and
-            // CLIENT_SECRETT. Callers must use exactly these spellings.
+            // CLIENT_SECRET. Callers must use exactly these spellings.
             Dictionary<string, string> connection = new Dictionary<string, string>();
             
             //Validacion de datos
             if (string.IsNullOrEmpty(TENANT_ID))
             {
-                MeessageValidate("TENANT_ID");
+                MessageValidate("TENANT_ID");
                 return null;
             }
             connection.Add("TENANT_ID", TENANT_ID);
 
             if (string.IsNullOrEmpty(CLIENT_ID))
             {
-                MeessageValidate("CLIENT_ID");
+                MessageValidate("CLIENT_ID");
                 return null;
             }
             connection.Add("CLIENT_ID", CLIENT_ID);
 
-            if (string.IsNullOrEmpty(CLIENT_SECRETT))
+            if (string.IsNullOrEmpty(CLIENT_SECRET))
             {
-                MeessageValidate("CLIENT_SECRETT");
+                MessageValidate("CLIENT_SECRET");
                 return null;
             }
-            connection.Add("CLIENT_SECRETT", CLIENT_SECRETT);
+            connection.Add("CLIENT_SECRET", CLIENT_SECRET);
 
             return connection;
         }
