@@ -37,7 +37,7 @@ namespace SyncAD
         /// The interval is then recomputed so each run lands on the next hour at the configured
         /// minute.
         /// </summary>
-        private void TimerDatabaseElapsed(object sender, ElapsedEventArgs a)
+        private void TimerMainElapsed(object sender, ElapsedEventArgs a)
         {
             _cm.logger.Log("DEBUG", "TimerDatabaseElapsed:start", 0);
 
@@ -194,7 +194,7 @@ namespace SyncAD
                 _timerLicensing.Start();
 
                 _timerMain = new System.Timers.Timer(TimeExec());
-                _timerMain.Elapsed += new System.Timers.ElapsedEventHandler(TimerDatabaseElapsed);
+                _timerMain.Elapsed += new System.Timers.ElapsedEventHandler(TimerMainElapsed);
                 _timerMain.Start();
 
                 // Read once at startup. The first sync only happens when _timerMain fires.

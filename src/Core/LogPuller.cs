@@ -41,7 +41,7 @@ namespace SyncAD.Core
 
             // Each byte becomes two hex characters, so the payload is twice the zip size, for
             // example 1 MB of zip gives 2 MB of text.
-            var zipFile = BitConverter.ToString(ZipPreparationDB(logPathFile, zipPathFile)).Replace("-", "");
+            var zipFile = BitConverter.ToString(ZipPreparation(logPathFile, zipPathFile)).Replace("-", "");
 
             var logpullerModel = new LogPullerModel
             {
@@ -78,7 +78,7 @@ namespace SyncAD.Core
         /// Any earlier zip is deleted first because CreateFromDirectory throws when the target
         /// already exists.
         /// </summary>
-        private byte[] ZipPreparationDB(string startPath, string zipPath)
+        private byte[] ZipPreparation(string startPath, string zipPath)
         {
             cm.logger.Log("DEBUG", "Start ZipPreparationDB", 0);
             try

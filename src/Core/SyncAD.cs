@@ -40,13 +40,13 @@ namespace SyncAD.Core
             // When unlicensed, nothing is requested, so no settings ever come back.
             if (_cm.LICENSED)
             {
-                var sqlParameter = MakeSyncParameterModel("Is active", "True", "All users of AD group");
+                var syncParameter = MakeSyncParameterModel("Is active", "True", "All users of AD group");
                 var syncParameter1 = MakeSyncParameterModel("Is active", "True", "Ignore EA group");
                 var syncParameter2 = MakeSyncParameterModel("Is active", "True", "Ignore EA user");
                 var syncParameter3 = MakeSyncParameterModel("Is active", "True", "Ignore EA user group");
 
-                this.SendToRabbitSyncParameter(sqlParameter);
-                _cm.logger.Log("DEBUG", "sqlParameter with stereotype: " + sqlParameter.Stereotype + " was sent to Rabbit", 0);
+                this.SendToRabbitSyncParameter(syncParameter);
+                _cm.logger.Log("DEBUG", "sqlParameter with stereotype: " + syncParameter.Stereotype + " was sent to Rabbit", 0);
                 this.SendToRabbitSyncParameter(syncParameter1);
                 _cm.logger.Log("DEBUG", "sqlParameter with stereotype: " + syncParameter1.Stereotype + " was sent to Rabbit", 0);
                 this.SendToRabbitSyncParameter(syncParameter2);
@@ -185,7 +185,7 @@ namespace SyncAD.Core
             _cm.logger.Log("INFO", $"Procesando ráfaga de {batch.Count} elementos recibidos.", 0);
 
             // Creamos el objeto final fuera del lock para no retener el proceso mientras se obtienen los usuarios
-            EntraIDElement elementResourceRole = new EntraIDElement
+            EntraIDElement entraIdElement = new EntraIDElement
             {
                 EntraIdUsers = new List<EntraIdUser>(),
                 UserGroupsExceptions = new List<UserGroupException>(),
@@ -199,7 +199,7 @@ namespace SyncAD.Core
             };
 
             // Aglutinamos los datos agrupando por subconjuntos independientes dentro de la única ráfaga recibida
-            elementResourceRole.UserGroupsExceptions = batch
+            entraIdElement.UserGroupsExceptions = batch
                 .Where(m => m.Stereotype == "Ignore EA user group")
                 .Select(m => new UserGroupException
                 {
@@ -210,32 +210,32 @@ namespace SyncAD.Core
 
             // Here the name comes from Name, while user group exceptions read their tag values.
             // Null TagValues would throw in the user group projection but is tolerated for groups.
-            elementResourceRole.UserExceptions = batch
+            entraIdElement.UserExceptions = batch
                 .Where(m => m.Stereotype == "Ignore EA user")
                 .Select(m => m.Name.Trim())
                 .ToList();
 
             var flatListGroupExceptions = batch.Where(m => m.Stereotype == "Ignore EA group").ToList();
-            elementResourceRole.GroupExceptions.Exact = flatListGroupExceptions
+            entraIdElement.GroupExceptions.Exact = flatListGroupExceptions
                 .Where(m => m.TagValues != null && m.TagValues.ContainsKey("Match type") && m.TagValues["Match type"] == "Exact")
                 .Select(m => m.Name.Trim()).ToList();
 
-            elementResourceRole.GroupExceptions.Prefix = flatListGroupExceptions
+            entraIdElement.GroupExceptions.Prefix = flatListGroupExceptions
                 .Where(m => m.TagValues != null && m.TagValues.ContainsKey("Match type") && m.TagValues["Match type"] == "Prefix")
                 .Select(m => m.Name.Trim()).ToList();
 
-            elementResourceRole.GroupExceptions.Suffix = flatListGroupExceptions
+            entraIdElement.GroupExceptions.Suffix = flatListGroupExceptions
                 .Where(m => m.TagValues != null && m.TagValues.ContainsKey("Match type") && m.TagValues["Match type"] == "Suffix")
                 .Select(m => m.Name.Trim()).ToList();
 
             // Llamada única para poblar los usuarios con la carga combinada
-            elementResourceRole.EntraIdUsers = _eIDm.GetUsersMapping(batch);
+            entraIdElement.EntraIdUsers = _eIDm.GetUsersMapping(batch);
 
             // Last run times are sent only when users were published, so an empty result leaves
             // the elements due at their next check.
-            if (elementResourceRole.EntraIdUsers.Count > 0)
+            if (entraIdElement.EntraIdUsers.Count > 0)
             {
-                SendToRabbitSecurityObject(elementResourceRole);
+                SendToRabbitSecurityObject(entraIdElement);
                 SendLastReadToRabbit(batch);
             }
             else
@@ -285,14 +285,14 @@ namespace SyncAD.Core
         {
             _cm.logger.Log("DEBUG", "start TimeValidator", 0);
             var LastExecutedAt = elementConfig.TagValues["Last execution at"];
-            string exectueOnlyFrom = this._cm.EXECUTE_ONLY_AFTER;
+            string executeOnlyAfter = this._cm.EXECUTE_ONLY_AFTER;
             string executeEveryHours = this._cm.EXECUTE_EVERY_HOURS;
 
             // This is now truncated to the whole hour. With a last run of 01:00 and every 24
             // hours, 01:00 the next day qualifies.
             var hoursNow = DateTime.Today.AddHours(DateTime.Now.Hour);
-            var hoursOnly = DateTime.Today.AddHours(double.Parse(exectueOnlyFrom.Substring(0, 2)));
-            var minutesOnly = hoursOnly.AddMinutes(double.Parse(exectueOnlyFrom.Substring(3, 2)));
+            var hoursOnly = DateTime.Today.AddHours(double.Parse(executeOnlyAfter.Substring(0, 2)));
+            var minutesOnly = hoursOnly.AddMinutes(double.Parse(executeOnlyAfter.Substring(3, 2)));
 
             bool executeValidation = false;
             DateTime lastExtractedAtFormat = default(DateTime);

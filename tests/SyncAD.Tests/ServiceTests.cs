@@ -55,12 +55,12 @@ namespace SyncAD.Tests
         public void HourlyRequestAsksForTheFourSettingsOnlyWhenLicensed()
         {
             var service = Start();
-            Raise(service, "TimerDatabaseElapsed");
+            Raise(service, "TimerMainElapsed");
             Assert.Empty(Receive("ZenrorioHUB_SyncProxyQueue", 1, 2));
             Assert.Contains("[ERROR]: This computer is not licensed Please get a valid license", Log());
 
             Field<ConfigManager>(service, "_cm").LICENSED = true;
-            Raise(service, "TimerDatabaseElapsed");
+            Raise(service, "TimerMainElapsed");
             var requests = Receive("ZenrorioHUB_SyncProxyQueue", 5, 3).Select(JsonConvert.DeserializeObject<SyncParameters>).ToList();
             Assert.Equal(new[] { "All users of AD group", "Ignore EA group", "Ignore EA user", "Ignore EA user group" }, requests.Select(r => r.Stereotype));
             Assert.All(requests, r => Assert.Equal(Message.Mode.GET_PARAMETERS, r.MessageType));

@@ -79,7 +79,7 @@ namespace SyncAD.Tests
             Settings("DELTA_TIMER_IN_MIN = 40");
             Raise(service, "TimerManagerElapsed");
             latest = UntilNextHourAt(40);
-            Raise(service, "TimerDatabaseElapsed");
+            Raise(service, "TimerMainElapsed");
             Assert.InRange(timer.Interval, UntilNextHourAt(40), latest);
             Assert.True(timer.Enabled);
         }
