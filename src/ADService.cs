@@ -236,11 +236,8 @@ namespace SyncAD
                 newDate = newDate.AddHours(1);
             }
 
-            TimeSpan difference = newDate.Subtract(localDate);
-            double msegTime = difference.TotalMilliseconds;
-
             _cm.logger.Log("INFO", "TimeExec: current datetime;" + localDate.ToString() + ". Next hour to sync: " + newDate.ToString(), 0);
-            return msegTime;
+            return newDate.Subtract(localDate).TotalMilliseconds;
 
         }
 

@@ -11,8 +11,7 @@ namespace SyncAD
         {
             // The service only runs under the Service Control Manager. OnDebug exists so OnStart
             // can be called directly when debugging.
-            ADService MyService = new ADService();
-            ServiceBase.Run(MyService);
+            ServiceBase.Run(new ADService());
         }
     }
 }

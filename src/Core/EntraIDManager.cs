@@ -32,12 +32,10 @@ namespace SyncAD.Core
                 // The token is requested only to make bad credentials fail here, inside the try,
                 // so the caller gets null and can skip the tenant instead of failing on the first
                 // Graph call.
-                var token = clientSecretCredential.GetToken(tokenRequestContext);
+                clientSecretCredential.GetToken(tokenRequestContext);
 
                 // 3. Create and return a GraphServiceClient object with the credential
-                var graphClient = new GraphServiceClient(clientSecretCredential, null, _cm.ENTRAID_GRAPH_URL);
-
-                return graphClient;
+                return new GraphServiceClient(clientSecretCredential, null, _cm.ENTRAID_GRAPH_URL);
             }
             catch (Exception e)
             {

@@ -70,15 +70,14 @@ namespace SyncAD.Core
             // group.
             if (stereotype == "All users of AD group")
             {
-                var condition = new SyncParameters.PortRule()
+                portRules.Add(new SyncParameters.PortRule()
                 {
                     StereotypeSource = "Must be members of EA group",
                     StereotypeTarget = string.Empty,
-                };
-                portRules.Add(condition);
+                });
             }
 
-            var syncParameterModel = new SyncParameters()
+            return new SyncParameters()
             {
                 TagName = tagName,
                 TagValue = tagValue,
@@ -89,8 +88,6 @@ namespace SyncAD.Core
                 QueueName = this._cm.MQ_SYNCENTRAID_QUEUE_NAME,
                 ProductName = this._cm.PRODUCT_NAME,
             };
-
-            return syncParameterModel;
         }
 
         public void ReaderSyncConfiguration()
@@ -98,14 +95,13 @@ namespace SyncAD.Core
             _rbMQ.consumerSyncEntraId.Received += (model, msj) =>
             {
                 _cm.logger.Log("DEBUG", "ReaderSecurityConfiguration - Rabbit Received", 0);
-                var body = msj.Body.ToArray();
-                var message = Encoding.UTF8.GetString(body);
+                var message = Encoding.UTF8.GetString(msj.Body.ToArray());
 
                 try
                 {
                     // Routing is a plain text match on the JSON, so it depends on the serializer
                     // writing "MessageType":1 with no spaces.
-                    if (message.Contains("\"MessageType\":1"))
+                    if (message.Contains("\"MessageType\":" + (int)Message.Mode.GET_PARAMETERS_RESULT))
                     {
                         SecurityConfiguration element = JsonConvert.DeserializeObject<SecurityConfiguration>(message);
                         _cm.logger.Log("INFO", "Received the element '" + element.Name + "- Stereotype: " + element.Stereotype + " and guid: " + element.Guid, 0);
@@ -146,7 +142,7 @@ namespace SyncAD.Core
                             }
                         }
                     }
-                    else if (message.Contains("\"MessageType\":2"))   // LOG PULLER MODULE
+                    else if (message.Contains("\"MessageType\":" + (int)Message.Mode.GET_PARAMETERS_LOGPULLER))   // LOG PULLER MODULE
                     {
                         SyncParameters syncParameter = JsonConvert.DeserializeObject<SyncParameters>(message);
                         _lp.LogPullerModuleMain(syncParameter);
@@ -373,15 +369,13 @@ namespace SyncAD.Core
         /// </summary>
         private SyncParameters SetLastReadAt(SecurityConfiguration modelSecurityConfig, string newDateFormat)
         {
-            var parameterElement = new SyncParameters
+            return new SyncParameters
             {
                 ObjectID = modelSecurityConfig.ObjectID,
                 TagName = "Last execution at",
                 TagValue = newDateFormat,
                 MessageType = Message.Mode.SET_EXECUTION_TIME,
             };
-
-            return parameterElement;
         }
 
         /// <summary>
