@@ -9,11 +9,11 @@ namespace SyncAD
     public partial class ADService : ServiceBase
     {
         private ConfigManager _cm;
-        private Licensing.Licensing _lc;
-        private RabbitManager _rbMQ;
         /// <summary>
         /// The service can start unlicensed; only a log message is written in that case.
         /// </summary>
+        private Licensing.Licensing _lc;
+        private RabbitManager _rbMQ;
         private EntraIDManager _eIDm;
         private SyncAD.Core.SyncAD _sAd;
         private LogPuller _lp;
