@@ -85,7 +85,7 @@ namespace SyncAD.Core
 
         }
 
-        private void OpenFile(string file, int procesLineMethod)
+        private void OpenFile(string file, int processLineMethod)
         {
             // Reads configuration file lines and passes them to handle individual config parameters.
 
@@ -99,7 +99,7 @@ namespace SyncAD.Core
                     line = line.Trim();
 
                     // Process line by line
-                    if (procesLineMethod == 1)
+                    if (processLineMethod == 1)
                     {
                         ProcessLine(line);
                     }
