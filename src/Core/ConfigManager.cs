@@ -310,7 +310,9 @@ namespace SyncAD.Core
             // at tmpData[1]. A key that appears twice makes Add throw ArgumentException.
             foreach (string line in oldFileLines)
             {
-                if (!line.Trim().Equals("") && !line.Trim().StartsWith("#"))
+                string lineTrimmed = line.Trim();
+
+                if (!lineTrimmed.Equals("") && !lineTrimmed.StartsWith("#"))
                 {
                     string[] tmpData = line.Split(new char[] { '=' }, 2);
                     string key = tmpData[0];
